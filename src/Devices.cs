@@ -5,14 +5,14 @@ using System.Text;
 using System.Net;
 using System.Threading.Tasks;
 using System.Collections.ObjectModel;
-using DALDanteAPI;
+using static Garlelio.DALDanteAPI;
 
 namespace Garlelio
 {
     /// <summary>
     /// Property setters raise change notifications so bound views refresh.
     /// </summary>
-    public class Channel : Utilities.ViewModelBase
+    public class Channel : ViewModelBase
     {
         public enum ChannelType { Rx, Tx };
 
@@ -55,7 +55,7 @@ namespace Garlelio
     /// channels; any other source fills the control fields. Records with the same Name are later
     /// combined into one entry.
     /// </summary>
-    public class DeviceInformation : Utilities.ViewModelBase
+    public class DeviceInformation : ViewModelBase
     {
         /// <summary>
         /// IsOnSelectedNetwork, DiscoverySource, Partner and Presets raise no change notification,

@@ -526,4 +526,18 @@ namespace Garlelio
         public string Status { get; set; }
 
     }
+
+    /// <summary>
+    /// Grid header for a DeviceUpdateInformation column.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Property)]
+    public class ColumnNameAttribute : Attribute
+    {
+        public ColumnNameAttribute(string Name)
+        {
+            this.Name = Name;
+        }
+
+        public string Name { get; }
+    }
 }

@@ -332,4 +332,12 @@ namespace Garlelio
             }
         }
     }
+
+    /// <summary>
+    /// One preset slot as listed in the window.
+    /// </summary>
+    public class PresetNamesV
+    {
+        public string Name { get; set; } = string.Empty;
+    }
 }
