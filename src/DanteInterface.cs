@@ -422,7 +422,8 @@ namespace Garlelio
                 }
             }
 
-            return Result;
+            // No current adapter counts as failure, so callers can ask for one.
+            return Result && NetworkInfo != null;
         }
 
         private static bool GetNetworkInterfaceCount(out uint Count)
