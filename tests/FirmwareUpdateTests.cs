@@ -94,12 +94,19 @@ namespace Garlelio.Tests
             using (var Unit = new Unit(Device.CDT100_MK3, "127.0.0.7"))
             {
                 Unit.Start();
+                // As the update dialog does, the unit's version is read first.
+                var Version = new BlockingCollection<DeviceResponse>();
+                Device.Connect("127.0.0.7", AppParameters.Instance.Port, null);
+                Device.Send(new DeviceCommand { Command = "VERSION", ResponseCallback = Version.Add });
+                Assert.True(Version.TryTake(out _, 5000));
+                Device.Disconnect();
+
                 var Reports = Run(Progress => FirmwareUpdate.Update("127.0.0.7", Fwu.Write(File), Progress));
 
                 Assert.Equal(new[] { ENABLING, SENDING_FILE, PROGRAMMING, PROGRAMMING, PROGRAMMING, COMPLETE }, Reports.Select(r => r.State));
                 Assert.Equal(new[] { 0, 0, 0, 34, 68, 100 }, Reports.Select(r => r.Percent));
                 Assert.Equal(File, Unit.FirmwareImage);
-                Assert.Equal(new[] { "FWUPDATE" }, Unit.Commands);
+                Assert.Equal(new[] { "VERSION", "FWUPDATE" }, Unit.Commands);
             }
         }
 
