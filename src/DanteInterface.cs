@@ -127,7 +127,8 @@ namespace Garlelio
         }
 
         /// <summary>
-        /// Stops the callback thread, waiting up to one second for it to end.
+        /// Stops the callback thread, waiting up to one second for it to end, then releases the
+        /// library context and its callback.
         /// </summary>
         public static void Deinit()
         {
@@ -149,6 +150,11 @@ namespace Garlelio
                     }
                     Thread.Sleep(10);
                 } while ((DateTime.Now - Start).TotalMilliseconds < 1000d);
+
+                lock (InterfaceLock)
+                {
+                    DALDanteAPI.DeInit(Context);
+                }
             }
         }
 
@@ -220,11 +226,11 @@ namespace Garlelio
                     }
                     else if (CallbackMessage.Message == DALDanteAPI.DCM_CHANNELS_CHANGED)
                     {
-                        // For this message, Param is the device index. On failure, break leaves
-                        // the drain loop, so the remaining notices wait for the next wake.
+                        // For this message, Param is the device index. A device that cannot be
+                        // read is skipped and the remaining notices are still handled.
                         if (GetDeviceInfo(out Info, CallbackMessage.Parameter) != 0)
                         {
-                            break;
+                            continue;
                         }
 
                         lock (InterfaceLock)
@@ -237,13 +243,17 @@ namespace Garlelio
                     else if (CallbackMessage.Message == DALDanteAPI.DCM_INTERFACE_CHANGED)
                     {
                         // The context is torn down, all queued notices are discarded, and the
-                        // library is set up again with the same callback. The return value is
-                        // ignored, so LastError is the only record of a failed restart.
-                        DALDanteAPI.DeInit(Context);
-                        while (DanteCallbackMessageQueue.TryDequeue(out CallbackMessage))
+                        // library is set up again with the same callback, under InterfaceLock so
+                        // no other call uses the context meanwhile. The return value is ignored,
+                        // so LastError is the only record of a failed restart.
+                        lock (InterfaceLock)
                         {
+                            DALDanteAPI.DeInit(Context);
+                            while (DanteCallbackMessageQueue.TryDequeue(out CallbackMessage))
+                            {
+                            }
+                            InitDante();
                         }
-                        InitDante();
                     }
                 }
             }
@@ -322,9 +332,12 @@ namespace Garlelio
             byte[] Mac = DeviceInformation.GetMacAddress(Addr);
 
             // LastError is 0 exactly when the call succeeded.
-            if (!DALDanteAPI.SetNetworkInterface(Context, Mac, null))
+            lock (InterfaceLock)
             {
-                LastError = Marshal.GetLastWin32Error();
+                if (!DALDanteAPI.SetNetworkInterface(Context, Mac, null))
+                {
+                    LastError = Marshal.GetLastWin32Error();
+                }
             }
 
             return LastError == 0;
@@ -430,9 +443,12 @@ namespace Garlelio
         {
             // Reset on each call so that LastError reflects only this call.
             LastError = 0;
-            if (!DALDanteAPI.GetNumNetworks(Context, out Count))
+            lock (InterfaceLock)
             {
-                LastError = Marshal.GetLastWin32Error();
+                if (!DALDanteAPI.GetNumNetworks(Context, out Count))
+                {
+                    LastError = Marshal.GetLastWin32Error();
+                }
             }
             return LastError == 0;
         }
@@ -440,9 +456,12 @@ namespace Garlelio
         private static bool GetNetworkInterfaceInformation(uint Index, out DALDanteAPI.NetworkInfo Info)
         {
             LastError = 0;
-            if (!DALDanteAPI.GetNetworkInfo(Context, out Info, Index))
+            lock (InterfaceLock)
             {
-                LastError = Marshal.GetLastWin32Error();
+                if (!DALDanteAPI.GetNetworkInfo(Context, out Info, Index))
+                {
+                    LastError = Marshal.GetLastWin32Error();
+                }
             }
             return LastError == 0;
         }

@@ -642,7 +642,10 @@ namespace Garlelio
                                     }
                                     else
                                     {
-                                        DevsInfoCollection[DevIndex] = UpdateDeviceInformation(ExistingDevInfo, NewDevInfo);
+                                        lock (DevsInfoLock)
+                                        {
+                                            DevsInfoCollection[DevIndex] = UpdateDeviceInformation(ExistingDevInfo, NewDevInfo);
+                                        }
                                     }
                                     MainWinVM?.DeviceUpdate(DevsInfoCollection[DevIndex].Name);
                                 }

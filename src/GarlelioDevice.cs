@@ -113,21 +113,23 @@ namespace Garlelio
         public delegate void CommunicationErrorDelegate(DeviceCommand Cmd);
 
         /// <summary>
-        /// Replaces the socket on each call. UdpClient(host, port) connects the socket, so Send
-        /// needs no endpoint and Receive takes only datagrams from that host and port.
+        /// Closes and replaces the socket on each call. UdpClient(host, port) connects the socket,
+        /// so Send needs no endpoint and Receive takes only datagrams from that host and port.
         /// </summary>
         public static void Connect(string Addr, int Port, CommunicationErrorDelegate Callback)
         {
             DeviceAddress = Addr;
             Device.Port = Port;
             ComErrorCallback = Callback;
+            Client?.Close();
             Client = new UdpClient(DeviceAddress, Device.Port);
             Client.Client.SendTimeout = TxTimeoutMS;
             Client.Client.ReceiveTimeout = RxTimeoutMS;
-            // The worker is started at most once. Later connects reuse it because it reads the
-            // static Client on every send.
-            if (TxRxTask == null)
+            // The worker is started when none is running, again after TxRxThreadEnd. Later
+            // connects reuse a running one because it reads the static Client on every send.
+            if (TxRxTask == null || TxRxTask.IsCompleted)
             {
+                ExitTxRxThread = false;
                 TxRxThread();
             }
         }
