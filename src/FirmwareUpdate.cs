@@ -286,8 +286,7 @@ namespace Garlelio
                             // Seconds since 1970, shown in local time.
                             int Stamp = ByteArrayToInt32(Data, 0, true);
                             DateTime Date = new DateTime(1970, 1, 1, 0, 0, 0);
-                            Date = Date.ToLocalTime();
-                            Hdr.Timestamp = Date.AddSeconds(Stamp);
+                            Hdr.Timestamp = Date.AddSeconds(Stamp).ToLocalTime();
                             break;
                         case ID_DATA_UNCOMPRESSED:
                             break;
@@ -560,10 +559,18 @@ namespace Garlelio
                             break;
                         }
                     }
-                    Stream?.Dispose();
+                    else
+                    {
+                        // A status download that fails after its own retries ends with ERROR.
+                        e.Result = false;
+                        break;
+                    }
+                    StatusFileStream?.Dispose();
                     Transfer?.Dispose();
 
                 } while (true);
+                StatusFileStream?.Dispose();
+                Transfer?.Dispose();
             }
 
             // Any failed step ends here with a single ERROR report at 0%.

@@ -172,14 +172,18 @@ namespace Garlelio
                     }
                     else
                     {
-                        // Clearing the file name makes CanUpdate fail for this file.
+                        // Clearing the file name makes CanUpdate fail for this file, which disables
+                        // Update.
                         MessageBox.Show("Invalid firmware update file!", StatusError, System.Windows.MessageBoxButton.OK, MessageBoxImage.Hand);
                         this.UpdateFileTextBox.Text = string.Empty;
+                        this.UpdateButton.IsEnabled = CanUpdate();
                     }
                 }
                 else
                 {
                     MessageBox.Show("Error reading firmware update file!", StatusError, System.Windows.MessageBoxButton.OK, MessageBoxImage.Hand);
+                    this.UpdateFileTextBox.Text = string.Empty;
+                    this.UpdateButton.IsEnabled = CanUpdate();
                 }
             }
         }
@@ -254,19 +258,21 @@ namespace Garlelio
         }
 
         /// <summary>
-        /// Clicking a row toggles its Selected flag instead of selecting it. The row index maps
-        /// straight onto DeviceUpdateFirmwareList because that list is the ItemsSource.
+        /// Clicking a row toggles its Selected flag instead of selecting it, except while the grid
+        /// is read-only during the batch. The row index maps straight onto DeviceUpdateFirmwareList
+        /// because that list is the ItemsSource.
         /// </summary>
         private void DevicesDataGrid_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
             DataGrid DevicesDataGrid = sender as System.Windows.Controls.DataGrid;
-            if (null != DevicesDataGrid)
+            if (null != DevicesDataGrid && !DevicesDataGrid.IsReadOnly)
             {
                 int index = DevicesDataGrid.SelectedIndex;
                 if ((index >= 0) && (index < DeviceUpdateFirmwareList.Count))
                 {
                     DeviceUpdateFirmwareList[index].Selected = !DeviceUpdateFirmwareList[index].Selected;
                     DevicesDataGrid.Items.Refresh();
+                    this.UpdateButton.IsEnabled = CanUpdate();
                     // Unselecting lets the same row be clicked again to toggle it back. The
                     // SelectionChanged this raises has index -1, which the range check ignores.
                     DevicesDataGrid.UnselectAll();
@@ -291,12 +297,13 @@ namespace Garlelio
         }
 
         /// <summary>
-        /// True only when a file name is shown and at least one device is selected.
+        /// True only when a file name is shown, at least one device is selected and the version
+        /// query has ended, since both use DeviceIndex and the device connection.
         /// </summary>
         private bool CanUpdate()
         {
             bool UpdateSelected = false;
-            if (this.UpdateFileTextBox.Text != string.Empty)
+            if (this.UpdateFileTextBox.Text != string.Empty && VersionTask == null)
             {
                 foreach (DeviceUpdateInformation DUI in DeviceUpdateFirmwareList)
                 {
@@ -355,10 +362,12 @@ namespace Garlelio
                     DeviceIndex++;
                 }
                 // The grid belongs to the UI thread, so the refresh is marshalled through the
-                // Dispatcher.
+                // Dispatcher. The query has ended, so Update may be enabled now.
                 this.Dispatcher.Invoke(() =>
                 {
                     DevicesDataGrid.Items.Refresh();
+                    VersionTask = null;
+                    this.UpdateButton.IsEnabled = CanUpdate();
                 });
             });
         }

@@ -111,6 +111,27 @@ namespace Garlelio.Tests
         }
 
         [Fact]
+        public void Update_UnitSilentWhileProgrammingEndsInError()
+        {
+            byte[] File = Fwu.Image(Fwu.Payload(700), Fwu.ProductId(22, 1), Fwu.Item("cod"));
+            using (var Unit = new Unit(Device.CDT100_MK3, "127.0.0.7"))
+            {
+                Unit.Start();
+                var Reports = Run(Progress => FirmwareUpdate.Update("127.0.0.7", Fwu.Write(File), (Sender, e) =>
+                {
+                    // The unit stops answering after its first status report.
+                    if (e.ProgressPercentage > 0)
+                    {
+                        Unit.Dispose();
+                    }
+                    Progress(Sender, e);
+                }));
+
+                Assert.Equal(new[] { ENABLING, SENDING_FILE, PROGRAMMING, PROGRAMMING, ERROR }, Reports.Select(r => r.State));
+            }
+        }
+
+        [Fact]
         public void Update_RejectedImageEndsInError()
         {
             using (var Unit = new Unit(Device.CDT100_MK3, "127.0.0.7"))
