@@ -25,12 +25,13 @@ namespace Garlelio
             DataContext = this.DevVM;
             MainWinVM = ParentViewModel;
 
-            // Closes the view model at application shutdown even if Close is never called. The
-            // handler stays attached, so DevVM.Close can run twice and must tolerate that.
+            // Closes the view model at application shutdown even if Close is never called. Close
+            // detaches the handler, so DevVM.Close runs once either way.
             Dispatcher.ShutdownStarted += Dispatcher_ShutdownStarted;
         }
         public void Close()
         {
+            Dispatcher.ShutdownStarted -= Dispatcher_ShutdownStarted;
             DevVM.Close();
         }
         private void Dispatcher_ShutdownStarted(object sender, EventArgs e)

@@ -630,11 +630,11 @@ namespace Garlelio
         {
             try
             {
+                int hpf = int.Parse(State[0]);
                 // Device updates are held off while the read-back is applied. Otherwise the
                 // checked setter and the value setter below would each send SOHPF, echoing the
                 // unit's own value back to it twice.
                 EnableDeviceUpdate = false;
-                int hpf = int.Parse(State[0]);
                 if (OutputHighPassFilterChecked && hpf == 0)
                 {
                     OutputHighPassFilterChecked = false;

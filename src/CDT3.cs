@@ -21,12 +21,13 @@ namespace Garlelio
             DataContext = this.DevVM;
             MainWinVM = ParentViewModel;
 
-            // Closes the view model at application shutdown even if Close is never called;
-            // DevVM.Close may then run a second time.
+            // Closes the view model at application shutdown even if Close is never called; Close
+            // detaches the handler.
             Dispatcher.ShutdownStarted += Dispatcher_ShutdownStarted;
         }
         public void Close()
         {
+            Dispatcher.ShutdownStarted -= Dispatcher_ShutdownStarted;
             DevVM.Close();
         }
         private void Dispatcher_ShutdownStarted(object sender, EventArgs e)

@@ -429,11 +429,13 @@ namespace Garlelio
                         break;
                     case "GMGAIN":
                         int GainValue = int.Parse(Rsp.Data[0]);
-                        // Assigning only when the polled value differs keeps an unchanged gain
-                        // from being sent back to the device on every poll.
+                        // Device updates are held off, so the polled gain is shown without being
+                        // sent back to the device.
                         if (GainValue != MicGainValue)
                         {
+                            EnableDeviceUpdate = false;
                             MicGainValue = GainValue;
+                            EnableDeviceUpdate = true;
                         }
                         break;
                     case "GASIP":
@@ -537,12 +539,15 @@ namespace Garlelio
         public int MicGainValue
         {
             get => micGainValue;
-            // Every assignment sends SMGAIN to the device, including assignments made from a
-            // GMGAIN poll reply, not just user edits.
+            // Sends SMGAIN to the device unless device updates are held off, as they are for a
+            // GMGAIN poll reply.
             set
             {
                 micGainValue = value;
-                DoMicGain(null);
+                if (EnableDeviceUpdate)
+                {
+                    DoMicGain(null);
+                }
                 RaisePropertyChanged("MicGainValue");
             }
         }

@@ -192,7 +192,7 @@ namespace Garlelio
 
                 case "VU":
                     Mode = Device.TestModes.VU;
-                    // VU stops the status timer, and no other mode in this class starts it again.
+                    // VU stops the status timer; any other mode starts it again below.
                     StatusTimer.Stop();
                     break;
 
@@ -203,6 +203,11 @@ namespace Garlelio
                 default:
                     Mode = Device.TestModes.Off;
                     break;
+            }
+
+            if (Mode != Device.TestModes.VU)
+            {
+                StatusTimer.Start();
             }
 
             // Tell device

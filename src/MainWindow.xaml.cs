@@ -275,8 +275,12 @@ namespace Garlelio
 
         private void DoSavePresets(object obj)
         {
-            // Requires an open device control. Its current settings are pulled by reflection and
-            // handed to the save dialog.
+            // Requires an open device control; with none open there is nothing to save. Its
+            // current settings are pulled by reflection and handed to the save dialog.
+            if (DeviceUserControlType == null)
+            {
+                return;
+            }
             List<byte[]> settings = (List<byte[]>)DeviceUserControlType.GetMethod("GetSettings").Invoke(DeviceUserControl, null);
 
             var preset = new PresetsWindow(PresetsWindowVM.PresetsMode.Save, SelectedDeviceInfo, settings);
@@ -525,9 +529,9 @@ namespace Garlelio
         /// </summary>
         public void SelectDevice(string Name)
         {
-            // Teardown runs only when the previously selected device passes these checks. Buttons
-            // are hidden before the control is closed.
-            if (SelectedDeviceInfo != null && SelectedDeviceInfo.IsComplete(SelectedDeviceInfo.ModelName) && SelectedDeviceInfo.ConfigSupported)
+            // Teardown runs whenever a device control is open. Buttons are hidden before the
+            // control is closed.
+            if (DeviceUserControl != null)
             {
                 IsDiagnosticsVisible = Visibility.Collapsed;
                 IsDeviceNetworkSettingVisible = Visibility.Collapsed;
@@ -667,12 +671,16 @@ namespace Garlelio
                 MainWin.UpdateDeviceNode(DevName);
             }, null);
 
-            if (SelectedDeviceInfo != null && SelectedDeviceInfo.Name == DevName)
+            // On the UI thread, like SelectDevice, so the open control is not replaced meanwhile.
+            ViewContext?.Send(x =>
             {
-                SelectedDeviceInfo = DevicesInformation.Instance.GetDeviceInformation(DevName);
+                if (SelectedDeviceInfo != null && SelectedDeviceInfo.Name == DevName)
+                {
+                    SelectedDeviceInfo = DevicesInformation.Instance.GetDeviceInformation(DevName);
 
-                DeviceUserControlType?.GetMethod("UpdateDeviceInformation").Invoke(DeviceUserControl, new object[]{SelectedDeviceInfo});
-            }
+                    DeviceUserControlType?.GetMethod("UpdateDeviceInformation").Invoke(DeviceUserControl, new object[]{SelectedDeviceInfo});
+                }
+            }, null);
         }
 
         #endregion

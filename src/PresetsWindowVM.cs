@@ -253,7 +253,7 @@ namespace Garlelio
 
                     try
                     {
-                        using (var file = File.Open(FullPath, FileMode.Open))
+                        using (var file = File.OpenRead(FullPath))
                         {
                             // Read model name
 
